@@ -1,0 +1,9 @@
+namespace Galmenix.ExternalIpMonitor.App {
+    using System.Windows;
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : Application {
+    }
+}
