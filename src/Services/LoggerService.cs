@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Galmenix.ExternalIpMonitor.App.Models;

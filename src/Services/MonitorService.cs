@@ -929,7 +929,7 @@ public sealed class MonitorService
         {
             SavePendingState(pendingFilePath, currentIp, 1, now);
             _logger.Write("INFO", "CHANGE", $"{viewName} possible IP change detected. Pending confirmation 1/{_settings.Change.ChangeConfirmationsRequired}. Saved: {savedIpFromFile} | Candidate: {currentIp}");
-            return false;
+            return _settings.Change.ChangeConfirmationsRequired <= 1;
         }
 
         // The comparison is strict, so a sighting exactly at the window length still counts. A
@@ -940,7 +940,7 @@ public sealed class MonitorService
         {
             SavePendingState(pendingFilePath, currentIp, 1, now);
             _logger.Write("INFO", "CHANGE", $"{viewName} pending change window expired. Restarting confirmation 1/{_settings.Change.ChangeConfirmationsRequired}. Candidate: {currentIp}");
-            return false;
+            return _settings.Change.ChangeConfirmationsRequired <= 1;
         }
 
         var newCount = pending.Count + 1;
