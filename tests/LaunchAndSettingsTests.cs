@@ -48,18 +48,25 @@ public sealed class LaunchAndSettingsTests : MonitorTestBase
     }
 
     [Fact]
-    public void Saved_settings_load_back_and_the_password_stays_protected()
+    public void Saved_settings_load_back_keep_the_password_protected_and_refresh_the_monitor()
     {
+        var monitor = CreateMonitor();
+        var movedFolder = Path.Combine(Root, "moved");
+        Settings.General.BaseFolderLocation = movedFolder;
         Settings.Email.SmtpServer = "smtp.example.test";
         Settings.Schedule.ActiveFrom = "07:30";
         SettingsService.SaveProtectedPassword("s3cret-Pa55");
         SettingsService.Save(Settings);
+        monitor.RefreshSettings(Settings);
+
+        Assert.Equal(movedFolder, monitor.GetLogFolder());
+        Assert.True(File.Exists(Path.Combine(movedFolder, "ExternalIP_ChangeLog.txt")));
 
         var reloadedService = new SettingsService();
         var reloaded = reloadedService.Load();
         Assert.Equal("smtp.example.test", reloaded.Email.SmtpServer);
         Assert.Equal("07:30", reloaded.Schedule.ActiveFrom);
-        Assert.Equal(BaseFolder, reloaded.BaseFolderResolved);
+        Assert.Equal(movedFolder, reloaded.BaseFolderResolved);
         Assert.Equal("s3cret-Pa55", reloadedService.LoadProtectedPassword());
 
         var settingsFolder = Path.Combine(Root, "config", "Galmenix", "ExternalIpMonitor");
