@@ -23,6 +23,8 @@ public sealed class EmailTests : MonitorTestBase
         Settings.Email.MailTo = "ops@example.test; ,admin@example.test";
         Settings.Email.EmailRetryDelaySeconds = 1;
         Settings.Notifications.SendStartupTestEmail = false;
+        // A pass in HeartbeatHour24 would send a heartbeat beside the mail a test waits for.
+        Settings.Notifications.SendHeartbeatEmail = false;
         AnswerBothViews(A, T);
     }
 
