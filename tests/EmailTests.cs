@@ -126,6 +126,20 @@ public sealed class EmailTests : MonitorTestBase
     }
 
     [Fact]
+    public async Task A_pass_in_the_heartbeat_hour_sends_one_heartbeat_a_day()
+    {
+        Settings.Notifications.SendHeartbeatEmail = true;
+        Settings.Notifications.HeartbeatHour24 = DateTime.Now.Hour;
+        var monitor = CreateMonitorWithPassword();
+
+        await RunPassAsync(monitor);
+        await RunPassAsync(monitor);
+
+        Assert.Equal(new[] { "Galmenix Heartbeat - IP Monitor" }, Subjects());
+        Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), ReadBaseFile("ExternalIP_HeartbeatMarker.txt"));
+    }
+
+    [Fact]
     public async Task A_confirmed_change_sends_the_change_email()
     {
         Settings.Change.ChangeConfirmationsRequired = 1;
