@@ -14,9 +14,9 @@ public sealed class SettingsService
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
-    public string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Galmenix", "ExternalIpMonitor");
-    public string SettingsFile => Path.Combine(SettingsFolder, "settings.json");
-    public string PasswordFile => Path.Combine(SettingsFolder, "smtp-password.bin");
+    private static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Galmenix", "ExternalIpMonitor");
+    private static string SettingsFile => Path.Combine(SettingsFolder, "settings.json");
+    private static string PasswordFile => Path.Combine(SettingsFolder, "smtp-password.bin");
 
     /// <summary>
     /// Returns the defaults when no settings file has been saved yet.
