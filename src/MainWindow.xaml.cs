@@ -76,8 +76,16 @@ public partial class MainWindow : Window
         // Auto-start reads the settings loaded at construction, not unsaved edits on screen.
         if (_settings.Schedule.AutoStartMonitoringWhenAppLaunches)
         {
-            await _monitorService.StartAsync();
-            AppendMessage("Monitoring auto-started on app launch.");
+            try
+            {
+                await _monitorService.StartAsync();
+                AppendMessage("Monitoring auto-started on app launch.");
+            }
+            catch (Exception ex)
+            {
+                AppendMessage("Start failed: " + ex.Message);
+                ShowStyledPopup("Start failed", ex.Message, true);
+            }
         }
     }
 

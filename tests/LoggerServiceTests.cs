@@ -41,4 +41,42 @@ public sealed class LoggerServiceTests : MonitorTestBase
         Assert.StartsWith("\"Timestamp\",\"Level\",\"Event\",\"Message\"", File.ReadAllText(logger.CsvLogFile));
         Assert.DoesNotContain("xxx", File.ReadAllText(logger.CsvLogFile));
     }
+
+    [Fact]
+    public void Writers_on_several_threads_rotate_a_full_log_once_and_lose_no_line()
+    {
+        Settings.Logging.MaxLogFileSizeMb = 1;
+        var logger = new LoggerService(Settings);
+        logger.Initialize();
+        File.AppendAllText(logger.LogFile, new string('x', 1024 * 1024));
+        using var start = new Barrier(4);
+
+        var writers = Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() =>
+        {
+            start.SignalAndWait();
+            logger.Write("INFO", "TEST", $"writer {i}");
+        }, TaskCreationOptions.LongRunning)).ToArray();
+        Task.WaitAll(writers);
+
+        var logs = Directory.GetFiles(BaseFolder, "ExternalIP_ChangeLog.txt*").Select(File.ReadAllText).ToList();
+        Assert.Single(logs, l => l.Contains("xxx"));
+        for (var i = 0; i < 4; i++)
+            Assert.Contains(logs, l => l.Contains($"writer {i}"));
+    }
+
+    [Fact]
+    public void A_size_limit_of_zero_never_rotates()
+    {
+        Settings.Logging.MaxLogFileSizeMb = 0;
+        Settings.Logging.MaxCsvFileSizeMb = 0;
+        Settings.Logging.MaxHistoryFileSizeMb = 0;
+        var logger = new LoggerService(Settings);
+        logger.Initialize();
+
+        logger.Write("INFO", "TEST", "first");
+        logger.Write("INFO", "TEST", "second");
+
+        Assert.Empty(Directory.GetFiles(BaseFolder, "*.bak"));
+        Assert.Contains("first", File.ReadAllText(logger.LogFile));
+    }
 }

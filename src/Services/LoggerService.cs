@@ -47,7 +47,8 @@ public sealed class LoggerService
 
     /// <summary>
     /// The text log and the CSV log are written under one lock, so their rows stay in the same
-    /// order. The event log entry and rotation happen after the lock is released.
+    /// order. The event log entry is written after the lock is released; rotation takes the lock
+    /// again, so two writers never rotate the same file at once.
     /// </summary>
     public void Write(string level, string evt, string message)
     {
@@ -67,7 +68,10 @@ public sealed class LoggerService
         }
 
         TryWriteEvent(level, combined);
-        RotateIfNeeded();
+        lock (_sync)
+        {
+            RotateIfNeeded();
+        }
     }
 
     public void WriteHistory(string reason, string oldActual, string newActual, string oldTunnel, string newTunnel, bool vpnActive)
@@ -225,8 +229,8 @@ public sealed class LoggerService
         if (!File.Exists(path)) return;
         var fi = new FileInfo(path);
         // The 1024L keeps the product in long arithmetic. For example, 5 MB gives a limit of
-        // 5,242,880 bytes.
-        if (fi.Length < maxMb * 1024L * 1024L) return;
+        // 5,242,880 bytes. A limit of zero or less turns rotation off.
+        if (maxMb <= 0 || fi.Length < maxMb * 1024L * 1024L) return;
 
         // The name has one-second resolution. A second rotation within the same second replaces
         // the earlier backup because overwrite is on.

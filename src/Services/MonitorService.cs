@@ -119,7 +119,7 @@ public sealed class MonitorService
         _loopTask = Task.Run(async () =>
         {
             // Cancellation from StopAsync arrives as an OperationCanceledException from Task.Delay
-            // and counts as a normal stop.
+            // or a provider request, and counts as a normal stop.
             try
             {
                 await RunLoopAsync(_cts.Token);
@@ -1009,6 +1009,8 @@ public sealed class MonitorService
             }
             catch (Exception ex)
             {
+                // A stop during the request ends the check; it is no lookup failure.
+                cancellationToken.ThrowIfCancellationRequested();
                 _logger.Write("WARN", "IP", $"{viewName} lookup failed for {url} : {ex.Message}");
             }
         }
