@@ -1171,7 +1171,7 @@ public sealed class MonitorService
     /// Keys and values are HTML-encoded, so characters such as &lt; and &amp; show as text in the
     /// table.
     /// </summary>
-    private static string ConvertHashtableToHtmlRows(IDictionary<string, object> fields)
+    private static string ConvertFieldsToHtmlRows(IDictionary<string, object> fields)
     {
         var sb = new StringBuilder();
         foreach (var item in fields)
@@ -1215,7 +1215,7 @@ public sealed class MonitorService
         {
             ["Title"] = title,
             ["Intro"] = intro,
-            ["Rows"] = ConvertHashtableToHtmlRows(fields),
+            ["Rows"] = ConvertFieldsToHtmlRows(fields),
             ["Footer"] = footer
         };
         return ApplyTemplateValues(content, replacements);
